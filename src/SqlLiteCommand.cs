@@ -25,7 +25,7 @@ namespace SqLite
             IntPtr error;
             if (SqLite3.sqlite3_exec(Connection.Handle, SqLite3.StringToPointer(_sql), IntPtr.Zero, IntPtr.Zero, out error) != SqLite3.SqlOk)
             {
-                throw new SqlLiteException(SqLite3.PointerToString(SqLite3.sqlite3_errmsg(Connection.Handle)));
+                throw Error();
             }
         }
 
@@ -39,7 +39,7 @@ namespace SqLite
             IntPtr tail;
             if (SqLite3.sqlite3_prepare_v2(Connection.Handle, SqLite3.StringToPointer(_sql), -1, out statement, out tail) != SqLite3.SqlOk)
             {
-                throw new SqlLiteException(SqLite3.PointerToString(SqLite3.sqlite3_errmsg(Connection.Handle)));
+                throw Error();
             }
             try
             {
@@ -50,7 +50,7 @@ namespace SqLite
                 }
                 if (result != SqLite3.SqlRow)
                 {
-                    throw new SqlLiteException(SqLite3.PointerToString(SqLite3.sqlite3_errmsg(Connection.Handle)));
+                    throw Error();
                 }
                 switch ((SqLite3.SqLiteDataTypes)SqLite3.sqlite3_column_type(statement, 0))
                 {
@@ -68,6 +68,11 @@ namespace SqLite
             {
                 SqLite3.sqlite3_finalize(statement);
             }
+        }
+
+        private SqlLiteException Error()
+        {
+            return new SqlLiteException(SqLite3.PointerToString(SqLite3.sqlite3_errmsg(Connection.Handle)));
         }
 
         public void Dispose()
