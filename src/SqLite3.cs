@@ -64,7 +64,7 @@ namespace SqLite
         public static extern int sqlite3_open([In]IntPtr fileName, out IntPtr database);
 
         [DllImport("sqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern int sqlite3_open_v2([In]string filename, out IntPtr db, [In]int flags, [In]string vfs);
+        internal static extern int sqlite3_open_v2([In, MarshalAs(UnmanagedType.LPUTF8Str)]string filename, out IntPtr db, [In]int flags, [In]string vfs);
 
         [DllImport("sqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern int sqlite3_close(IntPtr database);
