@@ -329,7 +329,7 @@ namespace SqLite
                     fileSecurity.AddAccessRule(new FileSystemAccessRule(userName,
                         FileSystemRights.FullControl,
                         InheritanceFlags.None,
-                        PropagationFlags.InheritOnly,
+                        PropagationFlags.None,
                         AccessControlType.Allow));
 
                     Execute(() => fileSecurity.AddAccessRule(new FileSystemAccessRule(userName,
