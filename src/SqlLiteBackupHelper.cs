@@ -57,7 +57,8 @@ namespace SqLite
                 try
                 {
                     // Runs the creation under the current process identity.
-                    using (WindowsIdentity.GetCurrent().Impersonate())
+                    using (var identity = WindowsIdentity.GetCurrent())
+                    using (identity.Impersonate())
                     {
                         SQLiteConnection.CreateFile(path);
 
