@@ -233,14 +233,15 @@ namespace SqLite
                             }, 500, 3);
                         }
                     }
-                    _toMemorydbConnection = new SqlLiteConnection(destinationConnectionString);
+                    var memoryConnection = new SqlLiteConnection(destinationConnectionString);
 
-                    // Up to 5 open attempts within a 200 ms wait.
+                    // Up to 5 open attempts within a 200 ms wait; the field is set only once it is open.
                     Execute(() =>
                     {
-                        _toMemorydbConnection.Open();
+                        memoryConnection.Open();
                         return true;
                     }, 200, 5);
+                    _toMemorydbConnection = memoryConnection;
 
                     if (!fileExist)
                     {
@@ -408,8 +409,9 @@ namespace SqLite
                 {
                     conn.Open();
 
-                    _toMemorydbConnection = new SqlLiteConnection(destinationConnectionString);
-                    _toMemorydbConnection.Open();
+                    var memoryConnection = new SqlLiteConnection(destinationConnectionString);
+                    memoryConnection.Open();
+                    _toMemorydbConnection = memoryConnection;
 
                     Backup(conn, _toMemorydbConnection);
                 }
