@@ -424,9 +424,9 @@ namespace SqLite
         /// </summary>
         private static IntPtr GetConnectionHandle(SQLiteConnection source)
         {
-            var sqliteConn = GetPrivateFieldValue(source, "_sql");
-            var sqliteConn2 = GetPrivateFieldValue(sqliteConn, "_sql");
-            var handle = (IntPtr)GetPrivateFieldValue(sqliteConn2, "handle");
+            var sqliteBase = GetPrivateFieldValue(source, "_sql");
+            var connectionHandle = GetPrivateFieldValue(sqliteBase, "_sql");
+            var handle = (IntPtr)GetPrivateFieldValue(connectionHandle, "handle");
             return handle;
         }
 
