@@ -426,15 +426,13 @@ namespace SqLite
         {
             var sqliteBase = GetPrivateFieldValue(source, "_sql");
             var connectionHandle = GetPrivateFieldValue(sqliteBase, "_sql");
-            var handle = (IntPtr)GetPrivateFieldValue(connectionHandle, "handle");
-            return handle;
+            return (IntPtr)GetPrivateFieldValue(connectionHandle, "handle");
         }
 
         private static object GetPrivateFieldValue(object instance, string fieldName)
         {
             var info = instance.GetType().GetField(fieldName, BindingFlags.Instance | BindingFlags.NonPublic);
-            var value = info.GetValue(instance);
-            return value;
+            return info.GetValue(instance);
         }
 
         /// <summary>
